@@ -1,0 +1,27 @@
+/*
+ * Picks one launcher action in a fixed order: a missing client means Install, any case-insensitive
+ * version difference means Update, and only matching versions can yield Repair or Play.
+ */
+namespace GaldaDex.Services;
+
+public static class ClientActionPolicy
+{
+    public static ClientPrimaryAction Determine(
+        bool clientInstalled,
+        string localVersion,
+        string remoteVersion,
+        bool hasIntegrityIssues)
+    {
+        if (!clientInstalled)
+        {
+            return ClientPrimaryAction.Install;
+        }
+
+        if (!localVersion.Equals(remoteVersion, StringComparison.OrdinalIgnoreCase))
+        {
+            return ClientPrimaryAction.Update;
+        }
+
+        return hasIntegrityIssues ? ClientPrimaryAction.Repair : ClientPrimaryAction.Play;
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * An invalid-operation exception that exposes a read-only MaximumInstances count.
+ */
+namespace GaldaDex.Services;
+
+public sealed class GameInstanceLimitException : InvalidOperationException
+{
+    public int MaximumInstances { get; }
+}

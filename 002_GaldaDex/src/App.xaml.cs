@@ -39,6 +39,8 @@ namespace GaldaDex
             base.OnStartup(e);
             // These commands are checked before the mutex, so they run even while another copy
             // holds it.
+            // Uninstall and update commands are handled before the single-instance check, so they
+            // run even while another copy holds the mutex.
             if (LauncherInstallationService.TryRunUninstallCommand(e.Args))
             {
                 Shutdown();
@@ -49,6 +51,8 @@ namespace GaldaDex
                 Shutdown();
                 // Shutdown only asks the application to end; Environment.Exit(0) ends the process
                 // at once, so no later startup code runs.
+                // Exit here ends the process at once instead of waiting for the dispatcher to wind
+                // down after Shutdown.
                 Environment.Exit(0);
                 return;
             }
@@ -56,9 +60,13 @@ namespace GaldaDex
 
             // With initiallyOwned true, firstLaunch is true only when this call created the mutex,
             // and this thread then owns it.
+            // Creating the mutex with initial ownership tells whether this is the first copy; the
+            // name is per session, so each signed-in user gets one launcher.
             _singleInstanceMutex = new Mutex(true, "Local\\Veldanor.GaldaDex.SingleInstance", out var firstLaunch);
             if (!firstLaunch)
             {
+                // The second copy must hand foreground rights to the running copy before
+                // signalling, or Windows may refuse to bring that window to the front.
                 SingleInstanceActivation.AllowExistingWindowToActivate();
                 SingleInstanceActivation.Signal("Local\\Veldanor.GaldaDex.Activate");
                 _singleInstanceMutex.Dispose();
@@ -69,6 +77,8 @@ namespace GaldaDex
 
             // BeginInvoke moves the callback onto the UI thread, because it reads and restores
             // MainWindow.
+            // The signal can arrive before the main window exists; the flag records it so the
+            // window is restored right after it is shown.
             _activation = new SingleInstanceActivation(() => Dispatcher.BeginInvoke(() =>
             {
                 if (MainWindow == null)
@@ -80,6 +90,7 @@ namespace GaldaDex
             }), "Local\\Veldanor.GaldaDex.Activate");
 
             // Any maintenance failure is ignored, so it never stops the window from opening.
+            // Startup self-heal must never block the launcher itself.
             try { LauncherInstallationService.EnsureInstalledMaintenance(); } catch { }
             MainWindow = new MainWindow();
             MainWindow.Show();
@@ -92,6 +103,8 @@ namespace GaldaDex
             _activation?.Dispose();
             // ReleaseMutex throws when this thread does not own the mutex; that case is ignored so
             // Dispose and base.OnExit still run.
+            // ReleaseMutex throws if this thread does not own the mutex; that failure is ignored
+            // so exit still disposes it.
             try { _singleInstanceMutex?.ReleaseMutex(); } catch { }
             _singleInstanceMutex?.Dispose();
             base.OnExit(e);

@@ -56,6 +56,8 @@ namespace GaldaDex
 
             var allChanges = new[] { _loc["GenericChange1"], _loc["GenericChange2"], _loc["GenericChange3"] };
             // Only the code "en" selects the English list; every other language gets ChangelogRu.
+            // Any language other than English shows the Russian changelog; an empty list falls
+            // back to the generic entries.
             var changes = _loc.CurrentLanguageCode == "en" ? update.ChangelogEn : update.ChangelogRu;
             // When the chosen list is empty, three generic localized lines are shown instead.
             IEnumerable<string> items = changes.Count > 0 ? changes : allChanges;
@@ -75,8 +77,12 @@ namespace GaldaDex
                 // Progress<T> created on the UI thread posts its reports back to that thread, so
                 // the controls can be set directly. The bar value is kept within 0–100, while the
                 // text shows the raw percent.
+                // Progress captures the UI context when it is created, so this callback runs on
+                // the dispatcher and may touch controls.
                 var progress = new Progress<OperationProgress>(value =>
                 {
+                    // Percent is clamped before it reaches the bar, so a value outside 0 to 100
+                    // cannot push it past its range.
                     UpdateProgress.Value = Math.Clamp(value.Percent, 0, 100);
                     UpdateStatusText.Text = _loc.Format("DownloadingLauncherProgress",
                         FormatBytes(value.BytesDone), FormatBytes(value.BytesTotal), value.Percent);
@@ -84,6 +90,8 @@ namespace GaldaDex
                 await _service.DownloadAndRestartAsync(_update, progress, System.Threading.CancellationToken.None);
                 // This must be set before Shutdown closes the window; otherwise OnClosing would
                 // see _busy and cancel the close.
+                // UpdateStarted is set before Shutdown so that OnClosing lets the busy window
+                // close and OnClosed does not treat it as a declined required update.
                 UpdateStarted = true;
                 UpdateStatusText.Text = _loc["ApplyingLauncherUpdate"];
                 Application.Current.Shutdown();
@@ -105,6 +113,8 @@ namespace GaldaDex
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
             // While a download runs and has not finished, every close request is refused.
+            // While a download runs, the window cannot be closed, so the update cannot be
+            // abandoned halfway.
             if (_busy && !UpdateStarted)
             {
                 e.Cancel = true;
@@ -117,6 +127,8 @@ namespace GaldaDex
         {
             base.OnClosed(e);
             // If a required update is closed without being started, the whole launcher stops.
+            // Closing a required update without starting it ends the application, so the launcher
+            // cannot keep running on the old version.
             if (_update.Required && !UpdateStarted)
                 Application.Current.Shutdown();
         }
@@ -128,6 +140,10 @@ namespace GaldaDex
             LaterButton.IsEnabled = !busy;
         }
 
+        /// <summary>
+        /// Divides by 1024 until under 1024 or GB is reached, with at most one decimal: 1536 gives
+        /// "1.5 KB", 5368709120 gives "5 GB".
+        /// </summary>
         private static string FormatBytes(long value)
         {
             string[] suffixes = { "B", "KB", "MB", "GB" };

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace GaldaDex.Models;
 
 /// <summary>
@@ -25,4 +27,24 @@ public sealed class LauncherSettings
     /// Timeout is in whole seconds, 30 unless overridden.
     /// </summary>
     public int RequestTimeoutSeconds { get; set; } = 30;
+
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+
+    /// <summary>
+    /// A Config\launcher.settings.json beside the executable overrides the embedded file; a
+    /// missing embedded file throws.
+    /// </summary>
+    public static LauncherSettings Load()
+    {
+        var externalFile = Path.Combine(AppContext.BaseDirectory, "Config", "launcher.settings.json");
+        if (File.Exists(externalFile))
+        {
+            return JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(externalFile), JsonOptions)
+                   ?? new LauncherSettings();
+        }
+
+        using var stream = typeof(LauncherSettings).Assembly.GetManifestResourceStream("GaldaDex.Config.launcher.settings.json")
+                           ?? throw new FileNotFoundException("Embedded launcher settings were not found.");
+        return JsonSerializer.Deserialize<LauncherSettings>(stream, JsonOptions) ?? new LauncherSettings();
+    }
 }

@@ -49,6 +49,8 @@ public static partial class BlockedDriverService
     /// Returns without doing anything when no matching service exists. A service counts as failed
     /// when it does not stop within the wait or when a service call raises Win32Exception. Other
     /// exception types are not caught and end the loop.
+    /// Does nothing when no matching service exists; otherwise throws BlockedDriverException
+    /// listing every service that is not stopped afterwards.
     /// </summary>
     public static void StopAsUpIoBeforeLaunch()
     {
@@ -57,6 +59,8 @@ public static partial class BlockedDriverService
             return;
         }
 
+        // Failures are collected rather than thrown at once so that every matching service gets a
+        // stop attempt before one exception names them all.
         var failedServices = new List<string>();
         foreach (var serviceName in serviceNames) {
             try {
@@ -77,6 +81,8 @@ public static partial class BlockedDriverService
     /// <summary>
     /// Matches the file name anywhere in the image path, ignoring case, so
     /// \SystemRoot\System32\drivers\asupio.sys matches. Null, empty or blank paths never match.
+    /// A case-insensitive substring match, so any path containing the file name counts, wherever it
+    /// sits; blank paths never match.
     /// </summary>
     internal static bool IsAsUpIoImagePath(string imagePath)
     {
@@ -86,6 +92,8 @@ public static partial class BlockedDriverService
 
     private static bool StopService(string serviceName)
     {
+        // Each call opens its own manager handle with connect rights only; both handles are
+        // released on return, including when an exception is thrown.
         using var manager = new SafeServiceHandle(OpenSCManager(null, null, ScManagerConnect));
         if (manager.IsInvalid) {
             throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -103,6 +111,8 @@ public static partial class BlockedDriverService
 
         // A service already in the stop-pending state is not sent a second stop control; the code
         // only waits for it.
+        // A service already in stop-pending is not sent a second stop control; it is only polled
+        // below.
         var controlInProgress = state == ServiceStopPending;
         if (!controlInProgress && !ControlService(service, ServiceControlStop, out _)) {
             throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -111,6 +121,8 @@ public static partial class BlockedDriverService
         // Polls every 250 ms for up to 15 seconds, about 60 checks. The do-while makes at least
         // one check after the first sleep. Returns false on timeout, and the caller counts that as
         // a failure.
+        // Polls every 250 ms for up to 15 seconds, about 60 checks, then reports the service as
+        // still running instead of throwing.
         var deadline = DateTime.UtcNow.AddSeconds(15);
         do {
             Thread.Sleep(250);
@@ -127,6 +139,8 @@ public static partial class BlockedDriverService
         // Information level 0 asks for the process status layout, so the buffer is sized for
         // ServiceStatusProcess: nine 32-bit fields, or 36 bytes. The buffer is freed even when the
         // query throws.
+        // The buffer is sized for the extended status struct, which matches info level 0 passed
+        // below.
         var size = Marshal.SizeOf<ServiceStatusProcess>();
         var buffer = Marshal.AllocHGlobal(size);
         try {
@@ -137,10 +151,14 @@ public static partial class BlockedDriverService
             return Marshal.PtrToStructure<ServiceStatusProcess>(buffer).CurrentState;
         }
         finally {
+            // Freed in finally so a failed query does not leak the unmanaged buffer.
             Marshal.FreeHGlobal(buffer);
         }
     }
 
+    /// <summary>
+    /// Zero is the only invalid value; the handle is closed exactly once when disposed.
+    /// </summary>
     private sealed class SafeServiceHandle : SafeHandle
     {
         /// <summary>

@@ -6,6 +6,10 @@ namespace GaldaDex.Services;
 
 public static class ClientActionPolicy
 {
+    /// <summary>
+    /// Order decides precedence: a missing install wins over a version mismatch, which wins over
+    /// integrity problems.
+    /// </summary>
     public static ClientPrimaryAction Determine(
         bool clientInstalled,
         string localVersion,
@@ -17,6 +21,8 @@ public static class ClientActionPolicy
             return ClientPrimaryAction.Install;
         }
 
+        // Any textual difference, ignoring case, means Update; no older or newer ordering is
+        // applied.
         if (!localVersion.Equals(remoteVersion, StringComparison.OrdinalIgnoreCase))
         {
             return ClientPrimaryAction.Update;

@@ -17,6 +17,8 @@ public static class ClientContentPolicy
         "Data/Etc/MassBlessing.ini"
     ];
 
+    // Files at the client root that are not client content.
+    // RELEASE-NOTES-<version>.txt is matched by pattern.
     private static readonly HashSet<string> ExcludedRootFiles = new(StringComparer.OrdinalIgnoreCase)
     {
         "DefaultMod.txt",
@@ -48,13 +50,15 @@ public static class ClientContentPolicy
 
         // After the full-path checks, only root-level names are tested against the file list, so
         // Data/ip.dta is kept while ip.dta is excluded.
+        // Only files directly at the root can be excluded; any path with a separator after
+        // normalising, such as "Data/ip.dta", is kept.
         if (normalized.Contains('/'))
         {
             return false;
         }
 
-        // && binds tighter than ||, so a name is excluded when it is in the list or has the form
-        // RELEASE-NOTES-*.txt.
+        // Without parentheses, && binds tighter than ||, so this reads as: a listed name, or a
+        // name that both starts with the prefix and ends in ".txt".
         return ExcludedRootFiles.Contains(normalized) ||
                normalized.StartsWith("RELEASE-NOTES-", StringComparison.OrdinalIgnoreCase) &&
                normalized.EndsWith(".txt", StringComparison.OrdinalIgnoreCase);
@@ -64,6 +68,8 @@ public static class ClientContentPolicy
     {
         // Appending a slash to each entry keeps ScreenShotsOld from matching ScreenShots, while
         // ScreenShots/a.png still matches.
+        // Matches an entry itself or anything below it; the trailing slash stops "ScreenShotsOld"
+        // from matching "ScreenShots".
         var normalized = relativePath.Replace('\\', '/').Trim('/');
         return PreservedEntries.Any(entry =>
             normalized.Equals(entry, StringComparison.OrdinalIgnoreCase) ||
@@ -77,6 +83,7 @@ public static class ClientContentPolicy
             return;
         }
 
+        // Only the top directory is scanned, matching the root-only rule in IsExcluded.
         // Only top-level files are checked, by their bare name. The read-only flag is cleared
         // because File.Delete refuses read-only files. Any failure leaves that file in place and
         // does not stop the loop.
@@ -90,6 +97,8 @@ public static class ClientContentPolicy
 
             try
             {
+                // The read-only flag is cleared first because File.Delete fails on read-only
+                // files.
                 var attributes = File.GetAttributes(path);
                 if ((attributes & FileAttributes.ReadOnly) != 0)
                 {
@@ -100,6 +109,7 @@ public static class ClientContentPolicy
             }
             catch
             {
+                // Best-effort cleanup.
             }
         }
     }

@@ -10,10 +10,16 @@ namespace GaldaDex.Services;
 
 public static class ClientVersionPolicy
 {
+    // Blank update versions count as "0" on both sides, so an empty local value equals a
+    // published "0".
     public static bool IsCurrent(LocalVersion installed, RemoteManifest published) =>
         installed.ClientVersion.Equals(published.ClientVersion, StringComparison.OrdinalIgnoreCase) &&
         Normalize(installed.UpdateVersion).Equals(Normalize(published.UpdateVersion), StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// A blank installed client version never requires a base install, even when the published one
+    /// differs.
+    /// </summary>
     public static bool RequiresBaseInstall(LocalVersion installed, RemoteManifest published) =>
         !string.IsNullOrWhiteSpace(installed.ClientVersion) &&
         !installed.ClientVersion.Equals(published.ClientVersion, StringComparison.OrdinalIgnoreCase);

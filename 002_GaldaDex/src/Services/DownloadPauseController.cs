@@ -26,6 +26,7 @@ public sealed class DownloadPauseController
     {
         lock (_sync)
         {
+            // Repeated pauses keep the same signal, so earlier waiters are released by one Resume.
             _resumeSignal ??= new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         }
     }
@@ -35,6 +36,8 @@ public sealed class DownloadPauseController
         TaskCompletionSource<bool>? signal;
         lock (_sync)
         {
+            // The signal is swapped out under the lock and completed outside it; continuations run
+            // asynchronously so they do not run inside Resume.
             signal = _resumeSignal;
             _resumeSignal = null;
         }
@@ -50,6 +53,8 @@ public sealed class DownloadPauseController
             waitTask = _resumeSignal?.Task;
         }
 
+        // When not paused, returns without awaiting; when paused, cancellation ends the wait with
+        // an exception.
         if (waitTask is not null)
         {
             await waitTask.WaitAsync(cancellationToken);

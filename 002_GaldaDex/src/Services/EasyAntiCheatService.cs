@@ -32,9 +32,12 @@ public sealed class EasyAntiCheatService
     /// string value is returned trimmed, so {"ProductId":" x1 "} gives "x1". Any other value kind,
     /// a missing property or a non-object root gives an empty string. An unreadable file or
     /// malformed JSON throws.
+    /// Looks up "productid" in any letter case at the top level only; a non-object root, a
+    /// non-string value or a missing key all give an empty string.
     /// </summary>
     internal static string ReadProductId(string settingsPath)
     {
+        // Invalid JSON or a missing file throws from here; neither is caught.
         using var document = JsonDocument.Parse(File.ReadAllText(settingsPath));
         if (document.RootElement.ValueKind != JsonValueKind.Object)
         {

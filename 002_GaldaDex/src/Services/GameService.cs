@@ -6,25 +6,6 @@ using System.Text;
 
 namespace GaldaDex.Services;
 
-public sealed class GameInstanceLimitException : InvalidOperationException
-{
-    public int MaximumInstances { get; }
-}
-
-public sealed class GameLaunchException : InvalidOperationException
-{
-    public GameLaunchException(string executablePath, Exception innerException) : base(
-        "The protected game executable could not be started.",
-        innerException)
-    {
-        ExecutablePath = executablePath;
-        NativeErrorCode = (innerException as System.ComponentModel.Win32Exception)?.NativeErrorCode;
-    }
-
-    public string ExecutablePath { get; }
-    public int? NativeErrorCode { get; }
-}
-
 public sealed partial class GameService
 {
     public const int MaximumConcurrentInstances = 3;

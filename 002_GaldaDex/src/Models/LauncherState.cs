@@ -6,4 +6,6 @@ namespace GaldaDex.Models;
 public sealed class LauncherState
 {
     public string? Language { get; set; }
+    public string? GamePath { get; set; }
+    public string? SessionToken { get; set; }
 }

@@ -8,6 +8,7 @@
  */
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using Microsoft.Win32;
 
 namespace GaldaDex.Services;
 
@@ -88,6 +89,24 @@ public static partial class BlockedDriverService
     {
         return !string.IsNullOrWhiteSpace(imagePath) &&
                imagePath.Contains(BlockedDriverFileName, StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static List<string> FindAsUpIoServices()
+    {
+        var serviceNames = new List<string>();
+        using var services = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
+        if (services == null) {
+            return serviceNames;
+        }
+
+        foreach (var serviceName in services.GetSubKeyNames()) {
+            using var service = services.OpenSubKey(serviceName);
+            if (service?.GetValue("ImagePath") is string imagePath && IsAsUpIoImagePath(imagePath)) {
+                serviceNames.Add(serviceName);
+            }
+        }
+
+        return serviceNames;
     }
 
     private static bool StopService(string serviceName)

@@ -3,6 +3,8 @@
  * from an anti-cheat settings JSON file. Install failures are reported with
  * EasyAntiCheatInstallException.
  */
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -26,6 +28,52 @@ public sealed class EasyAntiCheatService
         _gameRoot = gameRoot;
         _setupRelativePath = setupRelativePath;
         _forceSetupBeforeLaunch = forceSetupBeforeLaunch;
+    }
+
+    /// <summary>
+    /// Runs the setup elevated and waits for it when the service is not registered or the setup
+    /// is forced. The product id comes from Settings.json beside the setup.
+    /// </summary>
+    public void EnsureInstalled()
+    {
+        if (!_forceSetupBeforeLaunch)
+        {
+            using var service = Registry.LocalMachine.OpenSubKey(ServiceRegistryPath);
+            if (service != null)
+            {
+                return;
+            }
+        }
+
+        int exitCode;
+        try
+        {
+            var setupPath = PathGuard.ResolveInside(_gameRoot, _setupRelativePath);
+            var productId = ReadProductId(Path.Combine(Path.GetDirectoryName(setupPath)!, "Settings.json"));
+            if (productId.Length == 0)
+            {
+                throw new EasyAntiCheatInstallException("The anti-cheat settings name no product id.");
+            }
+
+            using var process = Process.Start(new ProcessStartInfo(setupPath, "install " + productId)
+            {
+                WorkingDirectory = Path.GetDirectoryName(setupPath)!,
+                UseShellExecute = true,
+                Verb = "runas"
+            }) ?? throw new EasyAntiCheatInstallException("The anti-cheat setup did not start.");
+            process.WaitForExit();
+            exitCode = process.ExitCode;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
+                                              JsonException or InvalidDataException or Win32Exception)
+        {
+            throw new EasyAntiCheatInstallException("The anti-cheat setup could not be run.", exception);
+        }
+
+        if (exitCode != 0)
+        {
+            throw new EasyAntiCheatInstallException($"The anti-cheat setup ended with exit code {exitCode}.");
+        }
     }
     /// <summary>
     /// The first top-level property named productid, in any letter case, decides the result. A

@@ -21,7 +21,9 @@ public sealed partial class GameService
         _gameRoot = gameRoot;
         _settings = settings;
         _useWindows81Compatibility = RequiresWindows81Compatibility();
-        _easyAntiCheat = new EasyAntiCheatService(gameRoot);
+        _easyAntiCheat = _useWindows81Compatibility
+            ? new EasyAntiCheatService(gameRoot, settings.Windows81EasyAntiCheatSetup, forceSetupBeforeLaunch: true)
+            : new EasyAntiCheatService(gameRoot);
     }
     public string ExecutablePath => PathGuard.ResolveInside(
         _gameRoot,

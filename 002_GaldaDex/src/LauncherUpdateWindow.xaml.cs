@@ -144,7 +144,7 @@ namespace GaldaDex
         /// Divides by 1024 until under 1024 or GB is reached, with at most one decimal: 1536 gives
         /// "1.5 KB", 5368709120 gives "5 GB".
         /// </summary>
-        private static string FormatBytes(long value)
+        internal static string FormatBytes(long value)
         {
             string[] suffixes = { "B", "KB", "MB", "GB" };
             double number = value;

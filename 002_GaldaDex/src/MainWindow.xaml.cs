@@ -153,15 +153,14 @@ namespace GaldaDex
             if (_manifest is not null)
             {
                 var version = new VersionService(_gameRoot);
+                static string Normalize(string value) => string.IsNullOrWhiteSpace(value) ? "0" : value.Trim();
                 var installed = version.ReadState(_manifest.ClientVersion);
-                var local = version.Read(_manifest.ClientVersion);
-                // Determine compares single strings, while IsCurrent also compares the base client;
-                // the manifest's string is formed the way Read forms the installed one.
-                var remote = ClientVersionPolicy.IsCurrent(installed, _manifest) ? local
-                    : !string.IsNullOrWhiteSpace(_manifest.UpdateVersion) && _manifest.UpdateVersion != "0" ? _manifest.UpdateVersion
-                    : _manifest.ClientVersion;
-                var target = string.IsNullOrWhiteSpace(_manifest.UpdateVersion) ? "0" : _manifest.UpdateVersion.Trim();
-                _action = ClientActionPolicy.Determine(version.HasTrustedMarker, local, remote,
+                var target = Normalize(_manifest.UpdateVersion);
+                // A client is its base version and the update on top of it, as IsCurrent compares them.
+                _action = ClientActionPolicy.Determine(
+                    version.HasTrustedMarker,
+                    installed.ClientVersion + "/" + Normalize(installed.UpdateVersion),
+                    _manifest.ClientVersion + "/" + target,
                     !version.IsUpdateChainComplete(_manifest.ClientVersion, target));
             }
             MainButton.IsEnabled = !_busy && _manifest is not null;
@@ -295,9 +294,9 @@ namespace GaldaDex
         {
             _footerPath.Text = string.IsNullOrEmpty(value.Message) ? "" : _loc[value.Message];
             _footerBytes.Text = value.BytesTotal > 0
-                ? _loc.Format("DownloadedBytes", FormatBytes(value.BytesDone), FormatBytes(value.BytesTotal)) : "";
+                ? _loc.Format("DownloadedBytes", LauncherUpdateWindow.FormatBytes(value.BytesDone), LauncherUpdateWindow.FormatBytes(value.BytesTotal)) : "";
             _footerSpeed.Text = value.BytesPerSecond > 0
-                ? _loc.Format("DownloadSpeed", FormatBytes((long)value.BytesPerSecond)) : "";
+                ? _loc.Format("DownloadSpeed", LauncherUpdateWindow.FormatBytes((long)value.BytesPerSecond)) : "";
             _footerPercentText.Text = $"{Math.Clamp(value.Percent, 0, 100):0}%";
             _footerProgress.Value = Math.Clamp(value.Percent, 0, 100);
         }
@@ -357,18 +356,11 @@ namespace GaldaDex
             var dialog = new PrerequisiteDialog(state, russian) { Owner = this };
             dialog.ShowDialog();
             if (!dialog.InstallRequested) return state.Healthy;
-            state = await GamePrerequisites.InstallMissingAsync(_gameRoot, state, CancellationToken.None);
+            // On a healthy state the dialog offers a repair, which installs every component again.
+            state = await GamePrerequisites.InstallMissingAsync(_gameRoot,
+                state.Healthy ? new GamePrerequisites.State(null, null, false) : state, CancellationToken.None);
             if (!state.Healthy) ShowError(_loc.Format("ComponentsMissing", string.Join(", ", state.Problems)));
             return state.Healthy;
-        }
-
-        private static string FormatBytes(long value)
-        {
-            string[] suffixes = { "B", "KB", "MB", "GB" };
-            double number = value;
-            int i = 0;
-            while (number >= 1024 && i < suffixes.Length - 1) { number /= 1024; i++; }
-            return $"{number:0.#} {suffixes[i]}";
         }
     }
 }

@@ -164,8 +164,10 @@ public sealed class ManifestClient
         var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (!response.IsSuccessStatusCode && !(offset > 0 && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable))
         {
-            response.Dispose();
-            EnsureSuccess(request, response);
+            using (response)
+            {
+                EnsureSuccess(request, response);
+            }
         }
 
         return response;

@@ -35,8 +35,7 @@ public sealed class SelfUpdateService
     public string CurrentVersion { get; } = AssemblyVersion.ToString(3);
 
     /// <summary>
-    /// Null unless LatestVersion parses and is newer; missing version parts count as 0, so "1.53"
-    /// equals 1.53.0.0.
+    /// Null unless LatestVersion parses and is newer than this build's four-part assembly version.
     /// </summary>
     public async Task<LauncherUpdateInfo?> CheckForUpdateAsync(CancellationToken ct)
     {
@@ -46,7 +45,7 @@ public sealed class SelfUpdateService
             return null;
         }
 
-        return Normalize(latest) > Normalize(AssemblyVersion) ? update : null;
+        return latest > AssemblyVersion ? update : null;
     }
 
     public Task DownloadAndRestartAsync(LauncherUpdateInfo update, IProgress<OperationProgress> progress, CancellationToken ct)
@@ -208,7 +207,4 @@ public sealed class SelfUpdateService
             }
         });
     }
-
-    private static Version Normalize(Version version) =>
-        new(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
 }

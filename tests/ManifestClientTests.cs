@@ -21,7 +21,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     public void Dispose() => Directory.Delete(_root, true);
 
     [Fact]
-    public async Task Installing_into_an_empty_folder_gives_the_base_changed_by_both_updates()
+    public async Task InstallingIntoAnEmptyFolderGivesTheBaseChangedByBothUpdates()
     {
         var manifest = await _client.GetManifestAsync(default);
 
@@ -42,7 +42,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     }
 
     [Fact]
-    public async Task A_download_cut_short_resumes_from_its_part_file()
+    public async Task ADownloadCutShortResumesFromItsPartFile()
     {
         var manifest = await _client.GetManifestAsync(default);
         using var http = new HttpClient();
@@ -61,7 +61,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     [Theory]
     [InlineData(0)]
     [InlineData(5)]
-    public async Task A_part_file_not_shorter_than_the_archive_is_fetched_again(int extraBytes)
+    public async Task APartFileNotShorterThanTheArchiveIsFetchedAgain(int extraBytes)
     {
         var manifest = await _client.GetManifestAsync(default);
         var destination = Path.Combine(_root, "client.zip");
@@ -73,7 +73,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     }
 
     [Fact]
-    public async Task A_paused_download_waits_until_resumed()
+    public async Task APausedDownloadWaitsUntilResumed()
     {
         var manifest = await _client.GetManifestAsync(default);
         var destination = Path.Combine(_root, "client.zip");
@@ -90,7 +90,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     }
 
     [Fact]
-    public async Task Applying_updates_from_the_first_update_fetches_only_the_second()
+    public async Task ApplyingUpdatesFromTheFirstUpdateFetchesOnlyTheSecond()
     {
         var manifest = await _client.GetManifestAsync(default);
         var atFirstUpdate = await _client.GetManifestAsync(default);
@@ -113,7 +113,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     }
 
     [Fact]
-    public async Task Reconciling_puts_back_a_deleted_and_a_resized_file()
+    public async Task ReconcilingPutsBackADeletedAndAResizedFile()
     {
         var manifest = await _client.GetManifestAsync(default);
         await Updater().InstallCurrentAsync(manifest, null, new DownloadPauseController(), default);
@@ -131,7 +131,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     [InlineData("broken chain")]
     [InlineData("update checksum")]
     [InlineData("package checksum")]
-    public async Task Bad_archives_are_refused_before_a_game_file_is_written(string fault)
+    public async Task BadArchivesAreRefusedBeforeAGameFileIsWritten(string fault)
     {
         var manifest = await _client.GetManifestAsync(default);
         var updater = Updater();
@@ -156,7 +156,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     }
 
     [Fact]
-    public async Task A_repair_file_comes_from_the_file_base_url()
+    public async Task ARepairFileComesFromTheFileBaseUrl()
     {
         var manifest = await _client.GetManifestAsync(default);
         var file = manifest.Files.Single(candidate => candidate.Path == "Data/Sound/Ambient Town.txt");
@@ -168,7 +168,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
     }
 
     [Fact]
-    public async Task Sign_in_gives_a_token_that_the_session_check_accepts_until_sign_out()
+    public async Task SignInGivesATokenThatTheSessionCheckAcceptsUntilSignOut()
     {
         var refused = await Assert.ThrowsAsync<LauncherApiException>(() => _client.SignInAsync("player", "wrong-password", default));
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);

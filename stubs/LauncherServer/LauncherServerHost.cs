@@ -84,6 +84,9 @@ public static class LauncherServerHost
                 checkedAt = now.ToString("O")
             };
         });
+        // The website and its registration page, which the launcher's buttons open.
+        app.MapGet("/", () => "Launcher server stand-in.");
+        app.MapGet("/register", () => "Registration is not available on the launcher server stand-in.");
         app.MapLauncherUpdate(dataDirectory);
         return app;
     }

@@ -98,7 +98,7 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
         await Updater().InstallCurrentAsync(atFirstUpdate, null, new DownloadPauseController(), default);
         // Only the first update ships this file, so it stays away unless that update is applied again.
         File.Delete(Path.Combine(_root, "Data/Quest/quests.txt"));
-        var progress = new Recorder();
+        var progress = new ProgressRecorder();
 
         await Updater().ApplyUpdatesAsync(manifest, progress, new DownloadPauseController(), default);
 
@@ -192,17 +192,18 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
         .Select(path => Path.GetRelativePath(_root, path))
         .Where(path => !path.StartsWith(".galdadex", StringComparison.Ordinal))
         .Order(StringComparer.Ordinal);
+}
 
-    private sealed class Recorder : IProgress<OperationProgress>
+/// <summary>Keeps every progress report, in order.</summary>
+internal sealed class ProgressRecorder : IProgress<OperationProgress>
+{
+    public List<OperationProgress> Reports { get; } = new();
+
+    public void Report(OperationProgress value)
     {
-        public List<OperationProgress> Reports { get; } = new();
-
-        public void Report(OperationProgress value)
+        lock (Reports)
         {
-            lock (Reports)
-            {
-                Reports.Add(value);
-            }
+            Reports.Add(value);
         }
     }
 }

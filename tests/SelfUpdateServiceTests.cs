@@ -94,11 +94,4 @@ public class SelfUpdateServiceTests : IClassFixture<LauncherServerFixture>
             Path.Combine(_server.DataDirectory, "launcher", "launcher.json"),
             $$"""{ "version": "{{version}}", "required": false, "changelogRu": [], "changelogEn": [] }""");
     }
-
-    private sealed class ProgressRecorder : IProgress<OperationProgress>
-    {
-        public List<OperationProgress> Reports { get; } = new();
-
-        public void Report(OperationProgress value) => Reports.Add(value);
-    }
 }

@@ -41,6 +41,9 @@ internal sealed class ClientCatalog
     /// <summary>Relative path to the file on disk, for the client as the last update leaves it.</summary>
     public Dictionary<string, string> CurrentPaths { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>The client's files as the last update leaves them.</summary>
+    private readonly Dictionary<string, CatalogFile> _currentFiles = new(StringComparer.OrdinalIgnoreCase);
+
     public IEnumerable<CatalogArchive> Archives => Updates.Select(update => update.Archive).Prepend(Package);
 
     public static ClientCatalog Load(string dataDirectory)
@@ -69,6 +72,7 @@ internal sealed class ClientCatalog
         {
             catalog.PackagePaths[file.Path] = Path.Combine(clientDirectory, file.Path);
             catalog.CurrentPaths[file.Path] = catalog.PackagePaths[file.Path];
+            catalog._currentFiles[file.Path] = file;
         }
 
         foreach (var (folder, update) in folders.Zip(updates))
@@ -76,6 +80,7 @@ internal sealed class ClientCatalog
             foreach (var file in update.Files)
             {
                 catalog.CurrentPaths[file.Path] = Path.Combine(folder, file.Path);
+                catalog._currentFiles[file.Path] = file;
             }
         }
 
@@ -94,7 +99,7 @@ internal sealed class ClientCatalog
         PackageFiles,
         PackageFileBaseUrl = baseUrl + "/files/package/",
         FileBaseUrl = baseUrl + "/files/current/",
-        Files = CurrentPaths.OrderBy(pair => pair.Key, StringComparer.Ordinal).Select(pair => Describe(pair.Value, pair.Key)),
+        Files = _currentFiles.Values.OrderBy(file => file.Path, StringComparer.Ordinal),
         Updates = Updates.Select(update => new
         {
             update.FromVersion,
@@ -125,7 +130,7 @@ internal sealed class ClientCatalog
         return new CatalogArchive(name, content, Sha256(content));
     }
 
-    private static CatalogFile Describe(string path, string relativePath)
+    internal static CatalogFile Describe(string path, string relativePath)
         => new(relativePath, new FileInfo(path).Length, Sha256(File.ReadAllBytes(path)));
 
     private static string Sha256(byte[] content) => Convert.ToHexString(SHA256.HashData(content)).ToLowerInvariant();

@@ -4,7 +4,6 @@
  * data/launcher/launcher.json, read on each request; the size and SHA-256 are computed from the
  * file at start. The file itself is served at /api/launcher/download.
  */
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace LauncherServer;
@@ -18,12 +17,7 @@ public static class LauncherUpdateEndpoint
         var directory = Path.GetFullPath(Path.Combine(dataDirectory, "launcher"));
         var launcherPath = Path.Combine(directory, "GaldaDex.exe");
         var releasePath = Path.Combine(directory, "launcher.json");
-        var size = new FileInfo(launcherPath).Length;
-        string sha256;
-        using (var stream = File.OpenRead(launcherPath))
-        {
-            sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-        }
+        var launcher = ClientCatalog.Describe(launcherPath, "GaldaDex.exe");
 
         app.MapGet("/api/launcher/update", (HttpRequest request) =>
         {
@@ -32,9 +26,9 @@ public static class LauncherUpdateEndpoint
             {
                 latestVersion = release.Version,
                 required = release.Required,
-                size,
+                size = launcher.Size,
                 url = $"{request.Scheme}://{request.Host}/api/launcher/download",
-                sha256,
+                sha256 = launcher.Sha256,
                 changelogRu = release.ChangelogRu,
                 changelogEn = release.ChangelogEn
             });

@@ -153,7 +153,6 @@ namespace GaldaDex
             if (_manifest is not null)
             {
                 var version = new VersionService(_gameRoot);
-                static string Normalize(string value) => string.IsNullOrWhiteSpace(value) ? "0" : value.Trim();
                 var installed = version.ReadState(_manifest.ClientVersion);
                 var target = Normalize(_manifest.UpdateVersion);
                 // A client is its base version and the update on top of it, as IsCurrent compares them.
@@ -166,6 +165,8 @@ namespace GaldaDex
             MainButton.IsEnabled = !_busy && _manifest is not null;
             ApplyTexts();
         }
+
+        private static string Normalize(string value) => string.IsNullOrWhiteSpace(value) ? "0" : value.Trim();
 
         private void SetBusy(bool busy)
         {
@@ -270,7 +271,11 @@ namespace GaldaDex
             try
             {
                 if (_action == ClientPrimaryAction.Repair)
+                {
                     await service.ReconcileExistingClientAsync(manifest, progress, pause, CancellationToken.None);
+                    // The repair has just checked every file that the chain ships.
+                    version.MarkUpdateChainComplete(manifest.ClientVersion, Normalize(manifest.UpdateVersion));
+                }
                 else if (_action == ClientPrimaryAction.Update &&
                          !ClientVersionPolicy.RequiresBaseInstall(version.ReadState(manifest.ClientVersion), manifest))
                     await service.ApplyUpdatesAsync(manifest, progress, pause, CancellationToken.None);

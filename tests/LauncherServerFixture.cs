@@ -50,7 +50,7 @@ public sealed class LauncherServerFixture : IAsyncLifetime
         Directory.Delete(DataDirectory, true);
     }
 
-    private static void CopyDirectory(string source, string target)
+    internal static void CopyDirectory(string source, string target)
     {
         foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
         {

@@ -127,6 +127,30 @@ public sealed class ManifestClientTests : IClassFixture<LauncherServerFixture>, 
         Assert.Equal(before, GameFiles().ToDictionary(path => path, path => File.ReadAllText(Path.Combine(_root, path))));
     }
 
+    [Fact]
+    public async Task ReconcilingRepairsFromAnUpdateArchiveThatCarriesAVersionMarker()
+    {
+        var data = _root + "-server";
+        LauncherServerFixture.CopyDirectory(_server.DataDirectory, data);
+        Directory.CreateDirectory(Path.Combine(data, "updates/1-1.0.1/.galdadex"));
+        File.WriteAllText(Path.Combine(data, "updates/1-1.0.1/.galdadex/client.version.json"), "{}");
+        await using var server = LauncherServer.LauncherServerHost.Create(data, "http://127.0.0.1:0");
+        await server.StartAsync();
+        var client = new ManifestClient(new LauncherSettings { ManifestUrl = server.Urls.First() + "/api/manifest" });
+        var manifest = await client.GetManifestAsync(default);
+        // The archive carries the marker, while the manifest lists the client's own files only.
+        manifest.Updates[0].Files.RemoveAll(file => file.Path.StartsWith(".galdadex/", StringComparison.Ordinal));
+        var updater = new ArchiveUpdateService(_root, client, new VersionService(_root));
+        await updater.InstallCurrentAsync(manifest, null, new DownloadPauseController(), default);
+        File.Delete(Path.Combine(_root, "Data/Quest/quests.txt"));
+
+        Assert.Equal(1, await updater.ReconcileExistingClientAsync(manifest, null, new DownloadPauseController(), default));
+
+        Assert.True(File.Exists(Path.Combine(_root, "Data/Quest/quests.txt")));
+        Assert.Equal("1.0.2", new VersionService(_root).ReadState(manifest.ClientVersion).UpdateVersion);
+        Directory.Delete(data, true);
+    }
+
     [Theory]
     [InlineData("broken chain")]
     [InlineData("update checksum")]

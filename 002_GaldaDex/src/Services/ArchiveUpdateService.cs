@@ -527,12 +527,15 @@ public sealed class ArchiveUpdateService
     {
         using var archive = ZipFile.OpenRead(package);
         var entries = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
-        foreach (var entry in archive.Entries.Where(entry => !string.IsNullOrEmpty(entry.Name)))
+        // Version marker files are skipped, as in the full extraction.
+        foreach (var entry in archive.Entries.Where(entry => !string.IsNullOrEmpty(entry.Name)
+                     && !entry.FullName.Replace('\\', '/').Equals(".galdadex/client.version.json", StringComparison.OrdinalIgnoreCase)
+                     && !entry.FullName.Replace('\\', '/').Equals(".galdadex/completed-update-chain.json", StringComparison.OrdinalIgnoreCase)))
         {
             var relative = NormalizeArchivePath(entry.FullName);
             EnsureNotLauncherContent(relative);
-            // Only selected paths are checked for duplicates. Every entry, selected or not, must
-            // still pass the path and launcher-content checks.
+            // Only selected paths are checked for duplicates. Every other entry, selected or not,
+            // must still pass the path and launcher-content checks.
             if (selectedPaths.Contains(relative) && !entries.TryAdd(relative, entry))
             {
                 throw new InvalidDataException("Duplicate client archive entry: " + relative);

@@ -84,13 +84,13 @@ public static class ClientContentPolicy
         }
 
         // Only the top directory is scanned, matching the root-only rule in IsExcluded.
-        // Only top-level files are checked, by their bare name. The read-only flag is cleared
-        // because File.Delete refuses read-only files. Any failure leaves that file in place and
-        // does not stop the loop.
+        // Only top-level files are checked, by their bare name, and a preserved file is kept even
+        // when it is also excluded. The read-only flag is cleared because File.Delete refuses
+        // read-only files. Any failure leaves that file in place and does not stop the loop.
         foreach (var path in Directory.EnumerateFiles(gameRoot, "*", SearchOption.TopDirectoryOnly))
         {
             var name = Path.GetFileName(path);
-            if (!IsExcluded(name))
+            if (!IsExcluded(name) || IsPreserved(name))
             {
                 continue;
             }

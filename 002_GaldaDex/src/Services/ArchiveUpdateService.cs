@@ -528,9 +528,7 @@ public sealed class ArchiveUpdateService
         using var archive = ZipFile.OpenRead(package);
         var entries = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
         // Version marker files are skipped, as in the full extraction.
-        foreach (var entry in archive.Entries.Where(entry => !string.IsNullOrEmpty(entry.Name)
-                     && !entry.FullName.Replace('\\', '/').Equals(".galdadex/client.version.json", StringComparison.OrdinalIgnoreCase)
-                     && !entry.FullName.Replace('\\', '/').Equals(".galdadex/completed-update-chain.json", StringComparison.OrdinalIgnoreCase)))
+        foreach (var entry in archive.Entries.Where(entry => !string.IsNullOrEmpty(entry.Name) && !IsVersionMarkerEntry(entry)))
         {
             var relative = NormalizeArchivePath(entry.FullName);
             EnsureNotLauncherContent(relative);
@@ -582,9 +580,7 @@ public sealed class ArchiveUpdateService
         // Version marker files inside an archive are skipped, so extraction cannot overwrite the
         // launcher's own install state.
         var entries = archive.Entries
-            .Where(entry => !string.IsNullOrEmpty(entry.Name)
-                            && !entry.FullName.Replace('\\', '/').Equals(".galdadex/client.version.json", StringComparison.OrdinalIgnoreCase)
-                            && !entry.FullName.Replace('\\', '/').Equals(".galdadex/completed-update-chain.json", StringComparison.OrdinalIgnoreCase))
+            .Where(entry => !string.IsNullOrEmpty(entry.Name) && !IsVersionMarkerEntry(entry))
             .ToList();
         // An empty archive is refused before any file is written.
         if (entries.Count == 0)
@@ -631,6 +627,10 @@ public sealed class ArchiveUpdateService
             progress?.Report(new OperationProgress(done * 100.0 / Math.Max(1L, total), progressMessage, done, total, 0, 0, 0));
         }
     }
+
+    private static bool IsVersionMarkerEntry(ZipArchiveEntry entry)
+        => entry.FullName.Replace('\\', '/').Equals(".galdadex/client.version.json", StringComparison.OrdinalIgnoreCase)
+           || entry.FullName.Replace('\\', '/').Equals(".galdadex/completed-update-chain.json", StringComparison.OrdinalIgnoreCase);
 
     private static List<ClientUpdatePackage> BuildPendingUpdateChain(
         IReadOnlyCollection<ClientUpdatePackage> updates,

@@ -50,10 +50,10 @@ public sealed class PrerequisiteDialog:Window
   var rows=new StackPanel();
   void Row(string name,string detail,bool ready)
   {
-   var g=new Grid{Margin=new Thickness(15,12,15,12)};g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});g.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
-   var left=new StackPanel();var n=Text(name,14);n.FontWeight=FontWeights.SemiBold;left.Children.Add(n);left.Children.Add(Text(detail,11,muted));g.Children.Add(left);
-   var b=new Border{Padding=new Thickness(10,4,10,4),CornerRadius=new CornerRadius(4),VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(12,0,0,0),Background=new SolidColorBrush(ready?Color.FromRgb(26,62,52):Color.FromRgb(65,47,26)),Child=Text(ready?T("ГОТОВО","READY"):T("ТРЕБУЕТСЯ","REQUIRED"),10,ready?new SolidColorBrush(Color.FromRgb(138,218,182)):gold)};
-   Grid.SetColumn(b,1);g.Children.Add(b);rows.Children.Add(g);
+   var grid=new Grid{Margin=new Thickness(15,12,15,12)};grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});grid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+   var left=new StackPanel();var heading=Text(name,14);heading.FontWeight=FontWeights.SemiBold;left.Children.Add(heading);left.Children.Add(Text(detail,11,muted));grid.Children.Add(left);
+   var badge=new Border{Padding=new Thickness(10,4,10,4),CornerRadius=new CornerRadius(4),VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(12,0,0,0),Background=new SolidColorBrush(ready?Color.FromRgb(26,62,52):Color.FromRgb(65,47,26)),Child=Text(ready?T("ГОТОВО","READY"):T("ТРЕБУЕТСЯ","REQUIRED"),10,ready?new SolidColorBrush(Color.FromRgb(138,218,182)):gold)};
+   Grid.SetColumn(badge,1);grid.Children.Add(badge);rows.Children.Add(grid);
   }
   // A runtime counts as ready unless Problems holds this exact string, so the wording must match
   // the producer's entry character for character.

@@ -154,9 +154,9 @@ public static class ClientCleanupService
   // Returns at the first name with at least one live process; the loop continues only while
   // nothing has matched.
   foreach (var name in new[]{"Nksp","Nksp.Win81","Last Chaos","LCLansavo","LCLansavo.Win81"}) {
-   var pss = Process.GetProcessesByName(name); var any = pss.Length > 0;
+   var processes = Process.GetProcessesByName(name); var any = processes.Length > 0;
    // Every returned Process is disposed, even on a match, so process handles are not held open.
-   foreach (var p in pss) p.Dispose(); if (any) return true;
+   foreach (var process in processes) process.Dispose(); if (any) return true;
   }
   return false;
  }
@@ -176,18 +176,18 @@ public static class ClientCleanupService
   // Walks from the path itself up to the drive root. Parts that do not exist yet are skipped, so
   // destinations can be checked before they are created. Any existing element with the
   // ReparsePoint attribute, such as a symlink or junction, throws IOException.
-  for (var d = new System.IO.DirectoryInfo(path); d != null; d = d.Parent) {
-   if ((System.IO.Directory.Exists(d.FullName) || System.IO.File.Exists(d.FullName)) &&
-       (System.IO.File.GetAttributes(d.FullName) & System.IO.FileAttributes.ReparsePoint) != 0) throw new System.IO.IOException("Cleanup refuses reparse points");
+  for (var directory = new System.IO.DirectoryInfo(path); directory != null; directory = directory.Parent) {
+   if ((System.IO.Directory.Exists(directory.FullName) || System.IO.File.Exists(directory.FullName)) &&
+       (System.IO.File.GetAttributes(directory.FullName) & System.IO.FileAttributes.ReparsePoint) != 0) throw new System.IO.IOException("Cleanup refuses reparse points");
   }
  }
  static string Hash(string path)
  {
   // FileShare.Read makes the open fail with IOException if another process holds the file for
   // writing; Run catches that and skips the rule.
-  using var s = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+  using var stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
   // Lower-case hex, matching the lowered rule hash it is compared with.
-  return System.Convert.ToHexString(SHA256.HashData(s)).ToLowerInvariant();
+  return System.Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
  }
 
  /// <summary>
@@ -204,7 +204,7 @@ public static class ClientCleanupService
   NoLinks(root); NoLinks(backups); if(Inside(backups,root) || Inside(root,backups)) throw new System.IO.IOException("Backup must be outside game root");
   // The install counts as real only if LCLansavo.exe, Bin/Nksp.exe and Local all exist as a file or
   // directory; any one missing returns the empty list.
-  foreach(var req in new[]{"LCLansavo.exe","Bin/Nksp.exe","Local"}){ var p=PathGuard.ResolveInside(root,req); NoLinks(p); if(!System.IO.File.Exists(p) && !System.IO.Directory.Exists(p)) return cleaned; }
+  foreach(var required in new[]{"LCLansavo.exe","Bin/Nksp.exe","Local"}){ var requiredPath=PathGuard.ResolveInside(root,required); NoLinks(requiredPath); if(!System.IO.File.Exists(requiredPath) && !System.IO.Directory.Exists(requiredPath)) return cleaned; }
   if(running()) return cleaned;
   // First 16 hex characters of the SHA-256 of the upper-cased canonical root. The same install in
   // any letter case maps to one folder, and different installs get separate folders.
@@ -226,8 +226,8 @@ public static class ClientCleanupService
      // rule.Path[4..] drops "Bin/". For "Bin/Local/ru/String/strSkill_ru.lod" the sibling is
      // "Local/ru/String/strSkill_ru.lod", which must exist and be non-empty before the Bin copy is
      // moved.
-     var sib=PathGuard.ResolveInside(root,rule.Path[4..]); NoLinks(sib);
-     if(!System.IO.File.Exists(sib) || new System.IO.FileInfo(sib).Length==0) continue;
+     var sibling=PathGuard.ResolveInside(root,rule.Path[4..]); NoLinks(sibling);
+     if(!System.IO.File.Exists(sibling) || new System.IO.FileInfo(sibling).Length==0) continue;
     }
     // The destination mirrors the rule's relative path under the batch folder.
     var dest=PathGuard.ResolveInside(batch,rule.Path); NoLinks(dest);
@@ -251,7 +251,7 @@ public static class ClientCleanupService
    // Runs only when some Bin/Local file was moved. Non-recursive delete throws on a folder that is
    // missing or still holds files; that is caught, so remaining content blocks removal of its
    // folder and the folders above it.
-   try { var d=PathGuard.ResolveInside(root,rel); NoLinks(d); System.IO.Directory.Delete(d,false); } catch (System.IO.IOException) {} catch (System.UnauthorizedAccessException) {}
+   try { var directory=PathGuard.ResolveInside(root,rel); NoLinks(directory); System.IO.Directory.Delete(directory,false); } catch (System.IO.IOException) {} catch (System.UnauthorizedAccessException) {}
   }
   return cleaned;
  }

@@ -58,7 +58,7 @@ namespace GaldaDex
             // Only the code "en" selects the English list; every other language gets ChangelogRu.
             // Any language other than English shows the Russian changelog; an empty list falls
             // back to the generic entries.
-            var changes = _loc.CurrentLanguageCode == "en" ? update.ChangelogEn : update.ChangelogRu;
+            var changes = _loc.CurrentLanguageCode == LocalizationService.EnglishLanguageCode ? update.ChangelogEn : update.ChangelogRu;
             // When the chosen list is empty, three generic localized lines are shown instead.
             IEnumerable<string> items = changes.Count > 0 ? changes : allChanges;
             ChangelogList.ItemsSource = items.Select(item => "• " + item);

@@ -55,13 +55,12 @@ public sealed class PrerequisiteDialog:Window
    var badge=new Border{Padding=new Thickness(10,4,10,4),CornerRadius=new CornerRadius(4),VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(12,0,0,0),Background=new SolidColorBrush(ready?Color.FromRgb(26,62,52):Color.FromRgb(65,47,26)),Child=Text(ready?T("ГОТОВО","READY"):T("ТРЕБУЕТСЯ","REQUIRED"),10,ready?new SolidColorBrush(Color.FromRgb(138,218,182)):gold)};
    Grid.SetColumn(badge,1);grid.Children.Add(badge);rows.Children.Add(grid);
   }
-  // A runtime counts as ready unless Problems holds this exact string, so the wording must match
-  // the producer's entry character for character.
-  bool Has(string architecture)=>Array.IndexOf(state.Problems,"Microsoft Visual C++ v14 "+architecture)<0;
+  // A runtime counts as ready unless Problems holds its problem text.
+  bool Has(string problem)=>Array.IndexOf(state.Problems,problem)<0;
   // The detail shows the detected version when X64 is not null. The badge still comes from
   // Problems, so a known version can sit next to REQUIRED.
-  Row("Microsoft Visual C++  ·  x64",state.X64?.ToString()??T("Не установлен или повреждён","Missing or damaged"),Has("x64"));
-  Row("Microsoft Visual C++  ·  x86",state.X86?.ToString()??T("Не установлен или повреждён","Missing or damaged"),Has("x86"));
+  Row("Microsoft Visual C++  ·  x64",state.X64?.ToString()??T("Не установлен или повреждён","Missing or damaged"),Has(GamePrerequisites.X64Problem));
+  Row("Microsoft Visual C++  ·  x86",state.X86?.ToString()??T("Не установлен или повреждён","Missing or damaged"),Has(GamePrerequisites.X86Problem));
   // DirectX readiness comes straight from the state flag, and its detail text never changes.
   Row("DirectX",T("Библиотеки для игрового клиента","Libraries required by the game client"),state.DirectX);
   panel.Children.Add(new Border{Child=rows,Background=new SolidColorBrush(Color.FromRgb(20,37,44)),BorderBrush=new SolidColorBrush(Color.FromRgb(46,70,76)),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(9),Margin=new Thickness(0,0,0,14)});

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
         InstallPathTextBox.Text = InstallerService.DefaultInstallDirectory;
         // Starts in Russian and goes straight to the installer panel, skipping the language choice
         // panel.
-        SelectLanguage("ru");
+        SelectLanguage(InstallerLocalization.Russian);
         LanguageChoicePanel.Visibility = Visibility.Collapsed;
         InstallerPanel.Visibility = Visibility.Visible;
     }
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         _languageComboReady = false;
         // Uses the code reported after Load rather than the requested one, so any result other
         // than "en" selects the Russian item at index 0.
-        LanguageComboBox.SelectedIndex = _localization.LanguageCode == "en" ? 1 : 0;
+        LanguageComboBox.SelectedIndex = _localization.LanguageCode == InstallerLocalization.English ? 1 : 0;
         _languageComboReady = true;
         ApplyLocalization();
     }

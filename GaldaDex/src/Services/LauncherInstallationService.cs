@@ -147,7 +147,7 @@ public static class LauncherInstallationService
         var workerPath = Path.Combine(workerDirectory, "GaldaDexUninstallWorker.exe");
         File.Copy(launcherPath, workerPath, overwrite: true);
 
-        var worker = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        _ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
         {
             FileName = workerPath,
             UseShellExecute = false,
@@ -416,10 +416,9 @@ public static class LauncherInstallationService
         // needed.
         var shellType = Type.GetTypeFromProgID("WScript.Shell")
             ?? throw new InvalidOperationException("Windows Script Host is unavailable.");
-        var shell = Activator.CreateInstance(shellType)
+        dynamic shell = Activator.CreateInstance(shellType)
             ?? throw new InvalidOperationException("Could not create the uninstall shortcut.");
-        dynamic dynamicShell = shell;
-        dynamic shortcut = dynamicShell.CreateShortcut(shortcutPath);
+        dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = targetPath;
         shortcut.WorkingDirectory = workingDirectory;
         shortcut.IconLocation = targetPath + ",0";
@@ -428,6 +427,6 @@ public static class LauncherInstallationService
         shortcut.Save();
         // Releasing the COM objects frees them immediately rather than at garbage collection.
         Marshal.FinalReleaseComObject(shortcut);
-        Marshal.FinalReleaseComObject(dynamicShell);
+        Marshal.FinalReleaseComObject(shell);
     }
 }

@@ -7,18 +7,18 @@ namespace GaldaDex.Services;
 public sealed class VersionService
 {
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
-    private readonly string _path;
+    private readonly string _markerPath;
     private readonly string _gameRoot;
     private readonly string _completedChainPath;
 
     public VersionService(string gameRoot)
     {
         _gameRoot = gameRoot;
-        _path = Path.Combine(gameRoot, ".galdadex", "client.version.json");
+        _markerPath = Path.Combine(gameRoot, ".galdadex", "client.version.json");
         _completedChainPath = Path.Combine(gameRoot, ".galdadex", "completed-update-chain.json");
     }
 
-    public bool HasTrustedMarker => File.Exists(_path);
+    public bool HasTrustedMarker => File.Exists(_markerPath);
 
     /// <summary>
     /// Any read or parse error counts as incomplete.
@@ -82,7 +82,7 @@ public sealed class VersionService
         {
             // Without a marker, the version is taken from the game executable's file version, or
             // "0.0.0". ClientVersion and UpdateVersion stay at their defaults.
-            if (!File.Exists(_path))
+            if (!File.Exists(_markerPath))
             {
                 var exe = Path.Combine(_gameRoot, "Last Chaos.exe");
                 var inferred = File.Exists(exe)
@@ -91,7 +91,7 @@ public sealed class VersionService
                 return new LocalVersion { Version = inferred };
             }
 
-            var state = JsonSerializer.Deserialize<LocalVersion>(File.ReadAllText(_path)) ?? new LocalVersion();
+            var state = JsonSerializer.Deserialize<LocalVersion>(File.ReadAllText(_markerPath)) ?? new LocalVersion();
             if (!string.IsNullOrWhiteSpace(state.ClientVersion))
             {
                 return state;
@@ -127,14 +127,14 @@ public sealed class VersionService
 
     public void Write(string clientVersion, string updateVersion)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        var tmp = _path + ".tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(_markerPath)!);
+        var tmp = _markerPath + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(new LocalVersion
         {
             ClientVersion = clientVersion,
             UpdateVersion = updateVersion
         }, Options));
-        File.Move(tmp, _path, overwrite: true);
+        File.Move(tmp, _markerPath, overwrite: true);
     }
 
     /// <summary>
